@@ -52,7 +52,7 @@ namespace SOLNOTEC.Devices
 					deafen();
 				}
 				// Lights is a copy, so bulbs are destroyed outside both locks.
-				foreach (YeeLightLight bulb in Lights) bulb.destroy();
+				foreach (YeeLightLight bulb in Lights) bulb.shutdown();
 			}
 			catch (Exception e) { onException?.Invoke(dtag + "Dispose", e); }
 		}
@@ -62,7 +62,7 @@ namespace SOLNOTEC.Devices
 			polling.onConsole = console;
 			if (receiver != null) { receiver.onConsole = console; }
 			if (sender != null) { sender.onConsole = console; }
-			foreach (YeeLightLight bulb in Lights) bulb.setConsole(console);
+			foreach (YeeLightLight bulb in Lights) bulb.ConsoleEvent(console);
 		}
 		
 		public bool Link(IEnumerable<string> addresses = null)
@@ -263,7 +263,7 @@ namespace SOLNOTEC.Devices
 					bulb = Bulbs.FirstOrDefault(o => o.ID == yf.Id);
 					if (bulb == null) { bulb = new YeeLightLight(this, yf) { onConsole = onConsole, onException = onException }; Bulbs.Add(bulb); b_isnew = true; }
 				}
-				if (b_isnew) bulb.setPolling(); else bulb.discovered(yf.Address, yf.Port);
+				if (b_isnew) bulb.OpenTcp(); else bulb.Relink(yf.Address, yf.Port);
 			}
 			catch (Exception e) { onException?.Invoke(dtag + "UDPService.Message.onDequeued", e); }
 		}

@@ -27,7 +27,7 @@ namespace SOLNOTEC.Devices
         private bool _isNightLight;
         private bool _isReady;
 
-        internal bool isResuming;
+        internal bool isAdded;
 
         private SOLNOTECTcp _tcp;
         private PCQueue<string> _responseQueue;
@@ -258,7 +258,7 @@ namespace SOLNOTEC.Devices
 
             Address = address;
             SetPort(port);
-            if (isAvailable) { isAvailable = false; Owner.act(this, null); }
+            if (isAvailable) { isAvailable = false; Owner.updateBulb(this, null); }
             OpenTcp();
         }
 
@@ -336,7 +336,7 @@ namespace SOLNOTEC.Devices
             // The owner is only called when availability actually changes.
             if (!isAvailable) return;
             isAvailable = false;
-            Owner.act(this, null);
+            Owner.updateBulb(this, null);
         }
 
         public void Refresh()
@@ -554,7 +554,7 @@ namespace SOLNOTEC.Devices
                     JObject prop = obj[ak.jp(2102488247)] as JObject;
                     if (prop == null) return;
                     WriteState(prop.Properties().ToDictionary(p => p.Name, p => (string)p.Value));
-                    Owner.act(this, before);
+                    Owner.updateBulb(this, before);
                     return;
                 }
 
@@ -621,7 +621,7 @@ namespace SOLNOTEC.Devices
                 SetReady(true);
                 isAvailable = true;
                 WriteState(dict);
-                Owner.act(this, fresh ? null : before);
+                Owner.updateBulb(this, fresh ? null : before);
             }
             catch (Exception e) { onException?.Invoke(ak.jp(2102488632) + ID, e); }
         }
