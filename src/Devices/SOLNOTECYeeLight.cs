@@ -25,6 +25,7 @@ namespace SOLNOTEC.Devices
 		bool isStopped;
 		volatile bool isDestroyed;
 		int nSeconds = 3;
+		string strSearchAddress = searchGroup;
 		
 		readonly object oLocker = new object();
 		readonly List<YeeLightLight> Bulbs = new List<YeeLightLight>();
@@ -35,6 +36,14 @@ namespace SOLNOTEC.Devices
 		{
 			get { return nSeconds; }
 			set { nSeconds = value; }
+		}
+		/// <summary>
+		/// Where searches go and which group the notify listener joins; searchGroup unless set.
+		/// </summary>
+		public string searchAddress
+		{
+			get { return strSearchAddress; }
+			set { strSearchAddress = value; }
 		}
 		
 		readonly object oDispose = new object();
@@ -99,10 +108,10 @@ namespace SOLNOTEC.Devices
 				for (int i = 0; i < SOLNOTECYeeLight.cReadyMs && !isDestroyed && Lights.Any(o => !o.isReady); i += 250)	Thread.Sleep(250);
 				if (isDestroyed) return false;
 				List<YeeLightLight> a_notyet;
-				// Before isFound is set, updateBulb(bulb, text) announces nothing. Bulbs still not
-				// ready here are added anyway. isFound is set in the same lock, so a second Link
-				// finds nothing pending.
-				lock (oLocker) { a_notyet = isFound ? new List<YeeLightLight>() : Bulbs.Where(o => !o.isReady).ToList(); isFound = true; }
+				// Before isFound is set, updateBulb(bulb, text) announces nothing, so every bulb not
+				// yet added, ready or not, is added here. isFound is set in the same lock, so a
+				// second Link finds nothing pending.
+				lock (oLocker) { a_notyet = isFound ? new List<YeeLightLight>() : Bulbs.Where(o => !o.isAdded).ToList(); isFound = true; }
 				foreach (YeeLightLight bulb in a_notyet) addBulb(bulb);
 				if (Lights.Count == 0) { onError?.Invoke(@"YeeLight not found"); }
 
@@ -134,7 +143,7 @@ namespace SOLNOTEC.Devices
 
 				// searchLight sends through receiver, so replies to searches arrive here. Data on
 				// sender is queued marked as notify.
-				receiver = new SOLNOTECUdp(searchGroup, searchPort, false, false, true, true)
+				receiver = new SOLNOTECUdp(searchAddress, searchPort, false, false, true, true)
 				{
 					onConsole = onConsole,
 					onException = onException,
@@ -146,7 +155,7 @@ namespace SOLNOTEC.Devices
 				if (isListening)
 				{
 					isStopped = false;
-					sender = new SOLNOTECUdp(searchGroup, searchPort, true, false, true, true)
+					sender = new SOLNOTECUdp(searchAddress, searchPort, true, false, true, true)
 					{
 						onConsole = onConsole,
 						onException = onException,
@@ -227,7 +236,7 @@ namespace SOLNOTEC.Devices
 			onConsole?.Invoke(dtag + "interrogate");
 			List<string> targets;
 			lock (oLocker) { targets = unicastTargets.ToList(); }
-			searchLight(new IPEndPoint(IPAddress.Parse(@"239.255.255.250"), searchPort));
+			searchLight(new IPEndPoint(IPAddress.Parse(searchAddress), searchPort));
 			foreach (IPEndPoint b in SOLNOTECUdp.broadcastTargets(searchPort, onConsole, onException)) searchLight(b);
 			foreach (string ip in targets) searchLight(new IPEndPoint(IPAddress.Parse(ip), searchPort));
 		}

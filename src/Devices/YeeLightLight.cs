@@ -879,6 +879,7 @@ namespace SOLNOTEC.Devices
             // Clamps the temperature into the supported range.
             T = (int)Math.Max(cct.min, Math.Min(cct.max, (double)T));
             I = isOn ? level : 0;
+            Mode = SOLNOTECLightMode.cct;
 
             if (isOn) sendState(true, false);
         }
