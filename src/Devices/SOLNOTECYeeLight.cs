@@ -345,7 +345,7 @@ namespace SOLNOTEC.Devices
 			List<string> lines = (text??string.Empty).Split(new char[]{'\n'}).Select(l => l.Trim('\r','\n')).Where(l => l != string.Empty).ToList();
 			if (lines.Count == 0) return null;
 			
-			if (!lines[0].StartsWith(@"HTTP/1.1",StringComparison.OrdinalIgnoreCase) && !lines[0].StartsWith(@"M-SEARCH",StringComparison.OrdinalIgnoreCase)) return null;
+			if (!lines[0].StartsWith(@"HTTP/1.1",StringComparison.OrdinalIgnoreCase) && !lines[0].StartsWith(@"M-SEARCH",StringComparison.OrdinalIgnoreCase) && !lines[0].StartsWith(@"NOTIFY",StringComparison.OrdinalIgnoreCase)) return null;
 			Dictionary<string, string> dicHeaders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 			foreach (string line in lines.Skip(1)) { int i = line.IndexOf(':'); if (i > 0) dicHeaders[line.Substring(0, i).Trim()] = line.Substring(i+1).Trim(); }
 			
