@@ -14,13 +14,13 @@ namespace SOLNOTEC.Devices
 		public const string searchGroup = @"239.255.255.250";
 		public const int searchPort = 1982;
 		public const string cSearch = "M-SEARCH * HTTP/1.1\r\nHOST: 239.255.255.250:1982\r\nMAN: \"ssdp:discover\"\r\nST: wifi_bulb\r\n";
-		public const int cReadyMs = (5000);
+		public const int cReadyMs = 5000;
 		
 		public SOLNOTECYeeLight()
 		{ polling.onTimedout = pollBulbs; }
 		
-		Support.SOLNOTECUdp receiver, sender;
-		Support.PCQueue<YeeLightMessage> messages;
+		SOLNOTECUdp searcher, notifyListener;
+		PCQueue<YeeLightMessage> messages;
 		bool isFound;
 		bool isStopped;
 		volatile bool isDestroyed;
@@ -47,8 +47,8 @@ namespace SOLNOTEC.Devices
 		}
 		
 		readonly object oDispose = new object();
-		public bool isListening { get { return receiver != null && receiver.IsRunning; } }
-		public bool isHearing { get { return sender != null && sender.IsRunning; } }
+		public bool isListening { get { return searcher != null && searcher.IsRunning; } }
+		public bool isHearing { get { return notifyListener != null && notifyListener.IsRunning; } }
 		public override void Dispose()
 		{
 			onConsole?.Invoke(dtag + "Dispose");
@@ -69,8 +69,8 @@ namespace SOLNOTEC.Devices
 		{
 			onConsole = console; onConsole?.Invoke(dtag + "setConsole");
 			polling.onConsole = console;
-			if (receiver != null) { receiver.onConsole = console; }
-			if (sender != null) { sender.onConsole = console; }
+			if (searcher != null) { searcher.onConsole = console; }
+			if (notifyListener != null) { notifyListener.onConsole = console; }
 			foreach (YeeLightLight bulb in Lights) bulb.ConsoleEvent(console);
 		}
 		
@@ -102,10 +102,10 @@ namespace SOLNOTEC.Devices
 				interrogate();
 				Thread.Sleep(1000); // a moment for responses
 				interrogate();
-				Thread.Sleep((Math.Max(1, discoverySeconds - 1)) * 1000); // rest of the window
+				Thread.Sleep(Math.Max(1, discoverySeconds - 1) * 1000); // rest of the window
 				// Waits at most 5000 ms in 250 ms steps (20 checks) for every known bulb to become
 				// ready, and stops early on Dispose.
-				for (int i = 0; i < SOLNOTECYeeLight.cReadyMs && !isDestroyed && Lights.Any(o => !o.isReady); i += 250)	Thread.Sleep(250);
+				for (int i = 0; i < cReadyMs && !isDestroyed && Lights.Any(o => !o.isReady); i += 250)	Thread.Sleep(250);
 				if (isDestroyed) return false;
 				List<YeeLightLight> a_notyet;
 				// Before isFound is set, updateBulb(bulb, text) announces nothing, so every bulb not
@@ -118,7 +118,7 @@ namespace SOLNOTEC.Devices
 				lock (oDispose) { if (!isDestroyed) { polling.Start(pollingSeconds); } }
 			}
 			catch (Exception e) { onException?.Invoke(dtag + "Link", e); }
-			finally { if (!isDestroyed) { onEnd?.Invoke(); ; } }
+			finally { if (!isDestroyed) { onEnd?.Invoke(); } }
 			return b_success;
 		}
 		
@@ -141,28 +141,28 @@ namespace SOLNOTEC.Devices
 				messages.onException = onException;
 				messages.onDequeued = lightFound;
 
-				// searchLight sends through receiver, so replies to searches arrive here. Data on
-				// sender is queued marked as notify.
-				receiver = new SOLNOTECUdp(searchAddress, searchPort, false, false, true, true)
+				// searchLight sends through searcher, so replies to searches arrive here. Data on
+				// notifyListener is queued marked as notify.
+				searcher = new SOLNOTECUdp(searchAddress, searchPort, false, false, true, true)
 				{
 					onConsole = onConsole,
 					onException = onException,
 					traceRx = false,
 					localPort = 0
 				};
-				receiver.onDataString = (a, s) => lightFound(a, s);
-				receiver.Start();
+				searcher.onDataString = (a, s) => replyReceived(a, s);
+				searcher.Start();
 				if (isListening)
 				{
 					isStopped = false;
-					sender = new SOLNOTECUdp(searchAddress, searchPort, true, false, true, true)
+					notifyListener = new SOLNOTECUdp(searchAddress, searchPort, true, false, true, true)
 					{
 						onConsole = onConsole,
 						onException = onException,
 						traceRx = false,
 					};
-					sender.onDataString = (a, s) => pollBulbs(a, s);
-					sender.Start();
+					notifyListener.onDataString = (a, s) => notifyReceived(a, s);
+					notifyListener.Start();
 					if (!isHearing) onConsole?.Invoke($"The UdpClient socket might bind to the SRWS port ({searchPort})..");
 					return true;
 				}
@@ -176,13 +176,13 @@ namespace SOLNOTEC.Devices
 		void deafen() // destructive
 		{
 			onConsole?.Invoke(dtag + "deafen");
-			SOLNOTECUdp c0 = receiver;
-			receiver = null;
+			SOLNOTECUdp c0 = searcher;
+			searcher = null;
 			// The handler is detached before Stop so late datagrams are not queued onto the queue
 			// being disposed below.
 			if (c0 != null) { c0.onDataString = null; c0.Stop(); c0.Dispose(); }
-			SOLNOTECUdp c1 = sender;
-			sender = null;
+			SOLNOTECUdp c1 = notifyListener;
+			notifyListener = null;
 			if (c1 != null) { c1.onDataString = null; c1.Stop(); c1.Dispose(); }
 			messages?.Dispose();
 			messages = null;
@@ -194,7 +194,7 @@ namespace SOLNOTEC.Devices
 			polling.PollNow();
 			foreach (YeeLightLight o in Lights.Where(o => o.isReady)) o.Refresh();
 		}
-		#region red room (ice room)
+		#region Discovery
 		void pollBulbs()
 		{
 			onConsole?.Invoke(dtag + "pollBulbs");
@@ -245,10 +245,10 @@ namespace SOLNOTEC.Devices
 			onConsole?.Invoke(dtag + "searchLight(" + target + ")");
 			try
 			{
-				// Read once into a local because deafen can null receiver from another thread.
-				SOLNOTECUdp c_sender = receiver;
-				if (c_sender == null) return;
-				c_sender.Send(cSearch, target);
+				// Read once into a local because deafen can null searcher from another thread.
+				SOLNOTECUdp c_searcher = searcher;
+				if (c_searcher == null) return;
+				c_searcher.Send(cSearch, target);
 			}
 			catch (Exception e) { onException?.Invoke(dtag + "searchLight to " + target + " failed.", e); }
 		}
@@ -296,9 +296,9 @@ namespace SOLNOTEC.Devices
 		/// <summary>
 		/// After deafen the queue is null and incoming data is dropped.
 		/// </summary>
-		void lightFound(IPEndPoint from, string text) { messages?.TryEnqueue(new YeeLightMessage { From = from, Text = text }); }
-		void pollBulbs(IPEndPoint from, string text) { messages?.TryEnqueue(new YeeLightMessage { From = from, Text = text, isNotify = true }); }
-		#endregion red room (ice room)
+		void replyReceived(IPEndPoint from, string text) { messages?.TryEnqueue(new YeeLightMessage { From = from, Text = text }); }
+		void notifyReceived(IPEndPoint from, string text) { messages?.TryEnqueue(new YeeLightMessage { From = from, Text = text, isNotify = true }); }
+		#endregion Discovery
 	}
 
 	public class YeeLightFound
@@ -308,7 +308,7 @@ namespace SOLNOTEC.Devices
 		/// <summary>
 		/// Used when Location carries no port, or a port that is not positive.
 		/// </summary>
-		private int nPort = 55443;
+		private int nPort = YeeLightLight.controlPort;
 		private string strModel = string.Empty;
 		private string strFirmware = string.Empty;
 		private string strName = string.Empty;
@@ -349,10 +349,10 @@ namespace SOLNOTEC.Devices
 			Dictionary<string, string> dicHeaders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 			foreach (string line in lines.Skip(1)) { int i = line.IndexOf(':'); if (i > 0) dicHeaders[line.Substring(0, i).Trim()] = line.Substring(i+1).Trim(); }
 			
-			string host, ID;
-			if (!dicHeaders.TryGetValue(@"Location",out host) || !dicHeaders.TryGetValue(@"id",out ID) || ID == string.Empty) return null;
-			if (!host.StartsWith(@"yeelight://",StringComparison.OrdinalIgnoreCase)) return null;
-			string[] ep = host.Substring(11).Trim('/').Split(new char[] {':'});
+			string location, ID;
+			if (!dicHeaders.TryGetValue(@"Location",out location) || !dicHeaders.TryGetValue(@"id",out ID) || ID == string.Empty) return null;
+			if (!location.StartsWith(@"yeelight://",StringComparison.OrdinalIgnoreCase)) return null;
+			string[] ep = location.Substring(11).Trim('/').Split(new char[] {':'});
 			IPAddress ip; if (!IPAddress.TryParse(ep[0], out ip)) return null;
 			YeeLightFound output = new YeeLightFound();
 			// IDs are stored lowercase, so the same bulb matches whatever case it replies with.
