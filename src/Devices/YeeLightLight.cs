@@ -22,7 +22,7 @@ namespace SOLNOTEC.Devices
         private int _port = controlPort;
         private List<string> _support = new List<string>();
 
-        private SOLNOTECYeeLight _cplc;
+        private SOLNOTECYeeLight _owner;
         private bool _isFlowing;
         private bool _isNightLight;
         private bool _isReady;
@@ -65,8 +65,8 @@ namespace SOLNOTEC.Devices
 
         private DateTime _colorTime = DateTime.MinValue;
         private DateTime _brightTime = DateTime.MinValue;
-        private DateTime _aTime = DateTime.MinValue;
-        private string _aMethod = string.Empty;
+        private DateTime _pacedTime = DateTime.MinValue;
+        private string _pacedMethod = string.Empty;
 
         // receive buffer
         private readonly StringBuilder _receive = new StringBuilder();
@@ -115,7 +115,7 @@ namespace SOLNOTEC.Devices
 
             // Starts at 4000 K clamped to the range: a range of 2700..6500 gives 4000, and
             // 1700..2700 gives 2700.
-            if (isCCT) T = (int)Math.Max(cctProp.min, Math.Min(cctProp.max, 4000d));
+            if (isCCT) T = Math.Max(cctProp.min, Math.Min(cctProp.max, 4000));
             Mode = isColor
                 ? SOLNOTECLightMode.hsv
                 : SOLNOTECLightMode.cct;
@@ -136,8 +136,8 @@ namespace SOLNOTEC.Devices
         /// <summary>
         /// owning SOLNOTECYeeLight instance
         /// </summary>
-        public SOLNOTECYeeLight Owner { get { return _cplc; } }
-        private void SetOwner(SOLNOTECYeeLight value) { _cplc = value; }
+        public SOLNOTECYeeLight Owner { get { return _owner; } }
+        private void SetOwner(SOLNOTECYeeLight value) { _owner = value; }
 
         public int Port { get { return _port; } }
 
@@ -306,15 +306,14 @@ namespace SOLNOTEC.Devices
         {
             onConsole?.Invoke(ak.jp(2102488528) + ID);
 
-            StringBuilder receive = _receive;
             // Any partial line from the old connection is discarded.
-            lock (receive) receive.Clear();
+            lock (_receive) _receive.Clear();
             lock (_syncRoot)
             {
                 _lastEcho.Clear();
                 // The quota window starts empty on a new connection.
                 _history.Clear();
-                _aTime = DateTime.MinValue;
+                _pacedTime = DateTime.MinValue;
                 // Unconfirmed power commands count as settled. _reliable stays false, so the next
                 // change sends an on command first.
                 _ackGen = _powerGen;
@@ -342,8 +341,7 @@ namespace SOLNOTEC.Devices
         public void Refresh()
         {
             onConsole?.Invoke(ak.jp(2102488067) + ID);
-            object[] props = refreshProps;
-            Enqueue(ak.jp(2102487570), ak.jp(2102488190), new JArray(props), 0);
+            Enqueue(ak.jp(2102487570), ak.jp(2102488190), new JArray(refreshProps), 0);
         }
 
         private void Enqueue(string slot, string method, JArray p, int gen)
@@ -399,7 +397,7 @@ namespace SOLNOTEC.Devices
 
                         // colour and brightness take turns
                         if (_awaits.ContainsKey(ak.jp(2102487589))
-                            && (_aMethod != ak.jp(2102487589) || !_awaits.ContainsKey(ak.jp(2102487243))))
+                            && (_pacedMethod != ak.jp(2102487589) || !_awaits.ContainsKey(ak.jp(2102487243))))
                             paced = ak.jp(2102487589);
                         else if (_awaits.ContainsKey(ak.jp(2102487243)))
                             paced = ak.jp(2102487243);
@@ -420,7 +418,7 @@ namespace SOLNOTEC.Devices
                                 // per recent command, up to 1500 ms. With 10 recent sends the gap
                                 // is 500 ms, with 30 or more it is 1500 ms.
                                 double paceMs = Math.Min(cPaceMaxMs, cPaceMs * recent);
-                                double pace = paceMs - (now - _aTime).TotalMilliseconds;
+                                double pace = paceMs - (now - _pacedTime).TotalMilliseconds;
                                 // From 40 sends in the window onward, paced commands wait for a
                                 // quota place, which keeps the last 10 places for the first slot
                                 // and refresh.
@@ -453,15 +451,15 @@ namespace SOLNOTEC.Devices
                         JObject p = _awaits[method];
                         _awaits.Remove(method);
 
-                        int t = ++_commandId;
+                        int id = ++_commandId;
                         // Once more than 100 sends are unanswered, all of them are forgotten, and
                         // later answers to those ids are ignored.
                         if (_lastEcho.Count > 100) _lastEcho.Clear();
-                        _lastEcho[t] = p;
+                        _lastEcho[id] = p;
 
                         JObject msg = new JObject
                         {
-                            [ak.jp(2102487903)] = t,
+                            [ak.jp(2102487903)] = id,
                             [ak.jp(2102488132)] = p[ak.jp(2102488132)],
                             [ak.jp(2102488247)] = p[ak.jp(2102488247)]
                         };
@@ -470,8 +468,8 @@ namespace SOLNOTEC.Devices
                         _history.Enqueue(now);
                         if (method == ak.jp(2102487589) || method == ak.jp(2102487243))
                         {
-                            _aTime = now;
-                            _aMethod = method;
+                            _pacedTime = now;
+                            _pacedMethod = method;
                         }
                         if (method == ak.jp(2102487589))
                         {
@@ -515,7 +513,7 @@ namespace SOLNOTEC.Devices
             try
             {
                 int cut;
-                List<string> completeMsgss = new List<string>();
+                List<string> completeLines = new List<string>();
 
                 string text;
                 lock (_receive)
@@ -528,11 +526,11 @@ namespace SOLNOTEC.Devices
                     cut = text.LastIndexOf('\n');
                     if (cut < 0) return;
 
-                    completeMsgss.AddRange(text.Substring(0, cut).Split('\n'));
+                    completeLines.AddRange(text.Substring(0, cut).Split('\n'));
                     _receive.Remove(0, cut + 1);
                 }
 
-                foreach (string str in completeMsgss)
+                foreach (string str in completeLines)
                 {
                     string line = str.Trim();
                     if (line != string.Empty) _responseQueue?.TryEnqueue(line);
@@ -558,24 +556,24 @@ namespace SOLNOTEC.Devices
                     return;
                 }
 
-                int q = obj.Value<int?>(ak.jp(2102487903)) ?? 0;
+                int id = obj.Value<int?>(ak.jp(2102487903)) ?? 0;
                 JObject error = obj[ak.jp(2102489002)] as JObject;
 
-                string t;
+                string method;
                 JObject echo;
                 lock (_syncRoot)
                 {
                     // Answers with an unknown id are ignored, including answers to commands
                     // cleared on reconnect.
-                    if (!_lastEcho.TryGetValue(q, out echo)) return;
-                    _lastEcho.Remove(q);
+                    if (!_lastEcho.TryGetValue(id, out echo)) return;
+                    _lastEcho.Remove(id);
 
-                    t = echo.Value<string>(ak.jp(2102488132));
+                    method = echo.Value<string>(ak.jp(2102488132));
                     // An answer clears the settle time for brightness or colour, so the next state
                     // report is used at once instead of after 3 s.
-                    if (t == ak.jp(2102488023)) _brightTime = DateTime.MinValue;
-                    if (t == ak.jp(2102488006) || t == ak.jp(2102488037) || t == ak.jp(2102488059)) _colorTime = DateTime.MinValue;
-                    if (t == ak.jp(2102488982))
+                    if (method == ak.jp(2102488023)) _brightTime = DateTime.MinValue;
+                    if (method == ak.jp(2102488006) || method == ak.jp(2102488037) || method == ak.jp(2102488059)) _colorTime = DateTime.MinValue;
+                    if (method == ak.jp(2102488982))
                     {
                         int gen = echo.Value<int>(ak.jp(2102485217));
                         JArray parameters = echo[ak.jp(2102488247)] as JArray;
@@ -598,14 +596,14 @@ namespace SOLNOTEC.Devices
 
                 if (error != null)
                 {
-                    onConsole?.Invoke(string.Format(ak.jp(2102488966), ID, t, error.Value<string>(ak.jp(2102489046)), error.Value<int?>(ak.jp(2102489024))));
+                    onConsole?.Invoke(string.Format(ak.jp(2102488966), ID, method, error.Value<string>(ak.jp(2102489046)), error.Value<int?>(ak.jp(2102489024))));
                     // After a failed command the state is polled again to resync, except when the
                     // failed command was the poll itself, which would repeat without end.
-                    if (t != ak.jp(2102488190)) Refresh();
+                    if (method != ak.jp(2102488190)) Refresh();
                     return;
                 }
 
-                if (t != ak.jp(2102488190)) return;
+                if (method != ak.jp(2102488190)) return;
 
                 JArray arr = obj[ak.jp(2102489037)] as JArray;
                 // Refresh values are matched to refreshProps by position, so a shorter array is
@@ -668,11 +666,11 @@ namespace SOLNOTEC.Devices
 
                 // In night-light mode the alternate brightness is used when it is positive. A
                 // value of 0 leaves the level unchanged.
-                int mode = isNightLight && number(_last, ak.jp(2102487679)) > 0
+                int bright = isNightLight && number(_last, ak.jp(2102487679)) > 0
                     ? number(_last, ak.jp(2102487679))
                     : number(_last, ak.jp(2102487243));
 
-                double i = mode > 0 ? IScale.fromDevice(mode) : 0;
+                double i = bright > 0 ? IScale.fromDevice(bright) : 0;
 
                 bool on;
                 bool dirty;
@@ -697,7 +695,7 @@ namespace SOLNOTEC.Devices
                     colorEcho = (now - _colorTime).TotalMilliseconds < cSettleMs || _awaits.ContainsKey(ak.jp(2102487589));
                     brightEcho = (now - _brightTime).TotalMilliseconds < cSettleMs || _awaits.ContainsKey(ak.jp(2102487243));
 
-                    if (mode > 0 && !brightEcho) _level = i;
+                    if (bright > 0 && !brightEcho) _level = i;
                     // A colour change stays pending until the light is reliably on and the settle
                     // time is over.
                     if (_reliable && !colorEcho) _colorDirty = false;
@@ -736,7 +734,7 @@ namespace SOLNOTEC.Devices
 
         #endregion
 
-        #region System.Object
+        #region Control
 
         public override void setOn()
         {
@@ -877,7 +875,7 @@ namespace SOLNOTEC.Devices
 
             double level = rememberLevel(I);
             // Clamps the temperature into the supported range.
-            T = (int)Math.Max(cct.min, Math.Min(cct.max, (double)T));
+            T = Math.Max(cct.min, Math.Min(cct.max, T));
             I = isOn ? level : 0;
             Mode = SOLNOTECLightMode.cct;
 
@@ -957,7 +955,7 @@ namespace SOLNOTEC.Devices
             // Below 30 ms the second effect option is used. The duration is clamped to
             // 30..int.MaxValue: TT 0 sends 30, TT 500 sends 500.
             p.Add(TT >= cMinFadeMs ? ak.jp(2102489186) : ak.jp(2102489207));
-            p.Add((int)Math.Max(cMinFadeMs, Math.Min((long)int.MaxValue, TT)));
+            p.Add((int)Math.Max(cMinFadeMs, Math.Min(int.MaxValue, TT)));
 
             return p;
         }
