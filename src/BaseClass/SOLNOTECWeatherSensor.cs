@@ -3,7 +3,7 @@ namespace SOLNOTEC.BaseClass
 	public class SOLNOTECWeatherSensor
 	{
 		public SOLNOTECWeatherSensor()
-		{ ; }
+		{ }
 		
 		string strId = string.Empty;
 		public string id
@@ -58,11 +58,11 @@ namespace SOLNOTEC.BaseClass
 			set { dValue = value; }
 		}
 		
-		bool isOccupied;
+		bool bIsWet;
 		public bool isWet
 		{
-			get { return isOccupied; }
-			set { isOccupied = value; }
+			get { return bIsWet; }
+			set { bIsWet = value; }
 		}
 		
 		/// <summary>

@@ -34,7 +34,7 @@ namespace SOLNOTEC.SDK.Device
         /// </summary>
         public void setMode(string mode)
         {
-            onConsole?.Invoke("Device '" + Device.Name + $"' setting interlock mode {mode}");
+            onConsole?.Invoke($"Device '{Device.Name}' setting interlock mode {mode}");
             (_list as CPLLCSDKExtensionUIListInterlock)?.setMode(mode);
         }
 
